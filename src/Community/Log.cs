@@ -17,14 +17,12 @@ namespace Community
         /// <param name="pException">需要写入的异常</param>
         public static void WriteErr(Exception pException)
         {
-           // This removes the literal two-character text backslash-r and backslash-n, not real
-           // carriage returns or line feeds.
-           string mReplace= pException.Message.Replace("\\r","").Replace("\\n","");
+           string mReplace= pException.Message.Replace("\r","").Replace("\n","");
             string mStackTrace = pException.StackTrace;
             // Only the last stack line is kept; an exception that was never thrown has a null
             // StackTrace, and Split would then throw.
             string[] mLines = mStackTrace.Split('\n');
-            string mLastLine = mLines[mLines.Length - 1].Replace("\\r", "").Replace("\\n", "");
+            string mLastLine = mLines[mLines.Length - 1].Replace("\r", "").Replace("\n", "");
             Write(mLastLine + "==>>[" + mReplace + "]");
         }
         

@@ -298,9 +298,7 @@ namespace Timing
                     while (vDataReader.Read())
                     {
                         vI++;
-                        // The counter reaches 100 on the 100th row, so at most 99 Timer elements
-                        // are written before More replaces the rest.
-                        if (vI >= 100)
+                        if (vI > 100)
                         {
                             vRes += "<More>记录数量大于100条，本接口最多输出100条记录，要查询更多数据，请直接访问数据库</More>";
                             break;

@@ -75,8 +75,8 @@ namespace Timing
                 RunCounter++;
                 LastRunTime = DateTime.Now;
                 var vResult = "";
-                var vHttp = new HttpConnect();
-                var vIsOK = vHttp.SendData(URL, "get", "", "", "", ref vResult);
+                var vHttp = new HttpService();
+                var vIsOK = vHttp.GetData(URL, "", "", ref vResult);
                 // A failure counts only when ResubmitInterval is above 0; with 0 every run takes
                 // the completed branch and is stored as status 1.
                 if (ResubmitInterval > 0 && (!vIsOK || HasReturn && vResult != ReturnValue))

@@ -38,9 +38,9 @@ namespace WebAutoBack
             this.mDataPath = pDataPath;
             this.mSignFile = pSignFile;
 
-            this.mIgnoreFolder = pIgnoreFolder.ToLower().Replace("/", "\\").Split('|').ToList<string>();
+            this.mIgnoreFolder = pIgnoreFolder.ToLower().Replace('/', Path.DirectorySeparatorChar).Split('|').ToList<string>();
             //添加标识文件为忽略文件
-            this.mIgnoreFile = (pIgnoreFile + "|/" + this.mSignFile).ToLower().Replace("/", "\\").Split('|').ToList<string>();
+            this.mIgnoreFile = (pIgnoreFile + "|/" + this.mSignFile).ToLower().Replace('/', Path.DirectorySeparatorChar).Split('|').ToList<string>();
             this.mIgnoreSuffix = pIgnoreSuffix.ToLower().Split('|').ToList<string>();
             this.mIgnoreFileName = pIgnoreFileName.ToLower().Split('|').ToList<string>();
             this.mZipKey = pZipKey;
@@ -228,7 +228,7 @@ namespace WebAutoBack
                     string ltItem = item;
                     int ltCutLength = ltItem.ToLower().Replace(mRoot.ToLower(), "").Length;
                     string ltShortFile_Path = ltItem.Substring(ltItem.Length - ltCutLength, ltCutLength);
-                    int ltIndex = ltShortFile_Path.LastIndexOf("\\");
+                    int ltIndex = ltShortFile_Path.LastIndexOf(Path.DirectorySeparatorChar);
                     string ltFileName = ltShortFile_Path.Substring(ltIndex + 1, ltShortFile_Path.Length - ltIndex - 1);
                     string ltFolderName = ltOutPath + ltShortFile_Path.Substring(0, ltIndex);
                     ltBu.AppendLine(ltShortFile_Path);
@@ -242,7 +242,7 @@ namespace WebAutoBack
                     string ltItem = item;
                     int ltCutLength = ltItem.ToLower().Replace(mRoot.ToLower(), "").Length;
                     string ltShortFile_Path = ltItem.Substring(ltItem.Length - ltCutLength, ltCutLength);
-                    int ltIndex = ltShortFile_Path.LastIndexOf("\\");
+                    int ltIndex = ltShortFile_Path.LastIndexOf(Path.DirectorySeparatorChar);
                     string ltFileName = ltShortFile_Path.Substring(ltIndex + 1, ltShortFile_Path.Length - ltIndex - 1);
                     string ltFolderName = ltOutPath + ltShortFile_Path.Substring(0, ltIndex);
                     ltBu.AppendLine(ltShortFile_Path);

@@ -1,0 +1,3 @@
+@echo off
+net stop IxmeRio
+net start IxmeRio
