@@ -13,11 +13,12 @@ using Xunit;
 namespace IxmeRio.Tests
 {
     /// <summary>
-    /// Starts the service once through Service1.InIt, in the test folder, with a clean state.
+    /// Starts the service once through Service1.InIt, with a clean state, in a domain based on the
+    /// test folder as the service host sets it up: the folder ends in "/" and the exe's config is used.
     /// </summary>
     public class ServiceFixture
     {
-        public static readonly string Root = AppDomain.CurrentDomain.BaseDirectory;
+        public static readonly string Root = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/') + "/";
         public static readonly string Work = Path.Combine(Path.GetTempPath(), "ixmerio-tests");
 
         public ServiceFixture()
@@ -28,7 +29,9 @@ namespace IxmeRio.Tests
             if (Directory.Exists(Work)) Directory.Delete(Work, true);
             Directory.CreateDirectory(Work);
             Environment.SetEnvironmentVariable("SERVICES_FILE", Root + "services.list");
-            new Service1().InIt();
+            AppDomainSetup setup = new AppDomainSetup { ApplicationBase = Root, ConfigurationFile = Root + "IxmeRio.exe.config" };
+            AppDomain domain = AppDomain.CreateDomain("IxmeRio", null, setup);
+            ((Service1)domain.CreateInstanceAndUnwrap("IxmeRio", "IxmeRio.Service1")).InIt();
         }
 
         public static string Ask(params string[] pFields)
