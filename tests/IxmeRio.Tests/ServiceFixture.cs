@@ -36,15 +36,20 @@ namespace IxmeRio.Tests
 
         public static string Ask(params string[] pFields)
         {
+            return AskAt(10012, pFields);
+        }
+
+        public static string AskAt(int pPort, params string[] pFields)
+        {
             NameValueCollection form = new NameValueCollection();
             for (int i = 0; i < pFields.Length; i += 2) form.Add(pFields[i], pFields[i + 1]);
             using (WebClient client = new WebClient())
-                return Encoding.UTF8.GetString(client.UploadValues("http://127.0.0.1:10012/", form));
+                return Encoding.UTF8.GetString(client.UploadValues("http://127.0.0.1:" + pPort + "/", form));
         }
 
-        public static string Log()
+        public static string Log(string pRoot = null)
         {
-            using (FileStream stream = new FileStream(Root + "Log/Service.log", FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (FileStream stream = new FileStream((pRoot ?? Root) + "Log/Service.log", FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 return new StreamReader(stream).ReadToEnd();
         }
 
