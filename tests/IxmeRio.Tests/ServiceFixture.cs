@@ -25,7 +25,8 @@ namespace IxmeRio.Tests
         {
             foreach (string name in new[] { "Storage.Ser", "WillDelete.Ser", "BackUp.ser", "Task.tm", "services.list" })
                 File.Delete(Root + name);
-            if (Directory.Exists(Root + "Log")) Directory.Delete(Root + "Log", true);
+            foreach (string folder in new[] { "Log", "ErrorFile" })
+                if (Directory.Exists(Root + folder)) Directory.Delete(Root + folder, true);
             if (Directory.Exists(Work)) Directory.Delete(Work, true);
             Directory.CreateDirectory(Work);
             Environment.SetEnvironmentVariable("SERVICES_FILE", Root + "services.list");
