@@ -21,8 +21,14 @@ namespace IxmeRio.Tests
         public static readonly string Root = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/') + "/";
         public static readonly string Work = Path.Combine(Path.GetTempPath(), "ixmerio-tests");
 
+        /// <summary>
+        /// What the code run directly by the tests, in the test domain, logs.
+        /// </summary>
+        public static readonly List<string> Lines = new List<string>();
+
         public ServiceFixture()
         {
+            Community.Log.Write = line => { lock (Lines) Lines.Add(line); };
             foreach (string name in new[] { "Storage.Ser", "WillDelete.Ser", "BackUp.ser", "Task.tm", "services.list" })
                 File.Delete(Root + name);
             foreach (string folder in new[] { "Log", "ErrorFile" })
