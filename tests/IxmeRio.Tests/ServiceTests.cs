@@ -16,9 +16,13 @@ namespace IxmeRio.Tests
         }
 
         [Fact]
-        public void UnknownActionAnswersErr()
+        public void BadRequestsAnswerErr()
         {
-            Assert.Contains("<Root><Err>", ServiceFixture.Ask("Action", "Nothing"));
+            Assert.Contains("<Root><Err>未知的操作[Nothing]</Err></Root>", ServiceFixture.Ask("Action", "Nothing"));
+            Assert.Contains("<Root><Err>缺少参数[FullPath]</Err></Root>", ServiceFixture.Ask("Action", "QueueIn", "SavePath", ServiceFixture.Work, "FileFormat", "Pic"));
+            Assert.Contains("<Root><Err>参数格式错误[ID]</Err></Root>", ServiceFixture.Ask("Action", "DeleteTimer", "ID", "x", "WebId", "w"));
+            Assert.Contains("<Root><Err>", ServiceFixture.Ask("Action", "AddTimer", "IsCycle", "0", "CycleType", "0", "Interval", "0", "FirstRunTime", "tomorrow", "URL", "u", "HasReturn", "0", "ReturnValue", "", "ResubmitInterval", "0", "WebId", "w"));
+            Assert.DoesNotContain("<Name>", ServiceFixture.Ask("Action", "View"));
         }
     }
 }
