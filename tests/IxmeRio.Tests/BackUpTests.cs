@@ -84,7 +84,7 @@ namespace IxmeRio.Tests
             View(root);
             DateTime at = DateTime.Now.AddSeconds(8);
             Update(root, at.Hour, at.Minute);
-            ServiceFixture.WaitFor(() => Directory.GetFiles(Path.Combine(root, "bk"), "*.zip").Length == 1, 80);
+            ServiceFixture.WaitFor(() => ServiceFixture.Log().Contains("站点[Site]备份完毕"), 80);
 
             string zip = Directory.GetFiles(Path.Combine(root, "bk"))[0];
             Assert.Equal(at.ToString("yyyy_MM_dd_HH_mm") + ".zip", Path.GetFileName(zip));
