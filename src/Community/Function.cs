@@ -67,9 +67,17 @@ namespace Community
         /// </summary>
         public static bool AcrobatInstalled()
         {
+            return CanCreate("AcroExch.PDDoc");
+        }
+
+        /// <summary>
+        /// 能否创建指定ProgId的COM对象
+        /// </summary>
+        public static bool CanCreate(string pProgId)
+        {
             try
             {
-                return Interaction.CreateObject("AcroExch.PDDoc", "") != null;
+                return Interaction.CreateObject(pProgId, "") != null;
             }
             catch (Exception)
             {

@@ -1,6 +1,5 @@
 using System;
 using Community;
-using Microsoft.VisualBasic;
 
 namespace IxmeRio
 {
@@ -29,8 +28,8 @@ namespace IxmeRio
         /// </summary>
         public static void Check(int pOptions)
         {
-            OReady = pOptions != 2 && CanCreate("Word.Application");
-            OOReady = pOptions != 1 && CanCreate("com.sun.star.ServiceManager");
+            OReady = pOptions != 2 && Function.CanCreate("Word.Application");
+            OOReady = pOptions != 1 && Function.CanCreate("com.sun.star.ServiceManager");
             Log.Write("CheckSetting==>>方案[" + pOptions + "] Office[" + (OReady ? "可用" : "不可用") + "] Open Office[" + (OOReady ? "可用" : "不可用") + "]");
             Log.Write("CheckSetting==>>Word[" + WD + "] PowerPoint[" + PP + "] Excel[" + EX + "] Visio[" + VS + "] Open Office[" + OO + "]");
         }
@@ -45,18 +44,6 @@ namespace IxmeRio
             foreach (string ltExt in pList.Split('|'))
                 if (string.Equals(ltExt, pExt, StringComparison.OrdinalIgnoreCase)) return true;
             return false;
-        }
-
-        private static bool CanCreate(string pProgId)
-        {
-            try
-            {
-                return Interaction.CreateObject(pProgId, "") != null;
-            }
-            catch (Exception)
-            {
-                return false;
-            }
         }
     }
 }
