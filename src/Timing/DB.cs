@@ -20,7 +20,8 @@ namespace Timing
 
         public void Close()
         {
-            this.mConn.Close();
+            // Nothing to close when Open never created the connection.
+            if (this.mConn != null) this.mConn.Close();
         }
 
         public int Excute(string pSql)

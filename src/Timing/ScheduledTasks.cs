@@ -37,9 +37,9 @@ namespace Timing
 
         private static void ClearDB()
         {
+            var vDB = new DB(ConnString);
             try
             {
-                var vDB = new DB(ConnString);
                 vDB.Open();
 
                 // The # marks are Jet date literals. Only one-off rows with status 1 are deleted,
@@ -49,12 +49,14 @@ namespace Timing
                     DBDataTimeOut + ", [LastRunTime]) <= #" + DateTime.Now + "#";
                 var vI = vDB.Excute(vSql);
                 if (vI > 0) Log.Write("ClearDB==>>[" + vSql + "]==>>[" + vI + "]");
-
-                vDB.Close();
             }
             catch (Exception e)
             {
                 Log.WriteErr(e);
+            }
+            finally
+            {
+                vDB.Close();
             }
         }
 
@@ -121,6 +123,7 @@ namespace Timing
         {
             lock (mLockDB)
             {
+                var vDB = new DB(ConnString);
                 try
                 {
                     // Count before loading, used only to log how many new jobs were picked up.
@@ -129,7 +132,6 @@ namespace Timing
                     ClearDB();
 
                     var vIdLst = new List<int>();
-                    var vDB = new DB(ConnString);
                     vDB.Open();
                     var vDataReader = vDB.Read("SELECT " +
                         "[ID],[IsCycle],[CycleType],[Interval],[FirstRunTime],[URL],[HasReturn],[ReturnValue],[ResubmitInterval],[Status],[LastRunTime],[RunCounter],[WebId] " +
@@ -169,7 +171,6 @@ namespace Timing
                         vIdLst.Add(vUserTimer.ID);
                     }
                     vDataReader.Close();
-                    vDB.Close();
 
                     var vIdc = mTimerLst.Count - vI;
                     if (vIdc > 0) Log.Write("ScanDB==>>加载数据[" + vIdc + "]条");
@@ -180,6 +181,10 @@ namespace Timing
                 catch (Exception e)
                 {
                     Log.WriteErr(e);
+                }
+                finally
+                {
+                    vDB.Close();
                 }
             }
         }
@@ -212,9 +217,9 @@ namespace Timing
 
         public static int AddToDB(UserTimer pUserTimer)
         {
+            var vDB = new DB(ConnString);
             try
             {
-                var vDB = new DB(ConnString);
                 vDB.Open();
 
                 // Booleans are written as 1/0. New rows start with status 0 and a run count of 0,
@@ -232,16 +237,15 @@ namespace Timing
                         SqlText(pUserTimer.WebId) + "')";
                 var vI = vDB.Excute(vSql);
 
-                // When one row was inserted, the highest ID is returned as the new job's ID;
-                // otherwise the affected-row count is returned.
+                // When one row was inserted, the ID this connection just inserted is returned as
+                // the new job's ID; otherwise the affected-row count is returned.
                 if (vI == 1)
                 {
-                    vI = (int)vDB.Scalar("SELECT MAX([ID]) FROM [Timer]");
+                    vI = (int)vDB.Scalar("SELECT @@IDENTITY");
                 }
 
                 Log.Write("AddToDB==>>[" + vSql + "]==>>Id:[" + vI + "]");
 
-                vDB.Close();
                 return vI;
             }
             catch (Exception e)
@@ -250,21 +254,23 @@ namespace Timing
                 // -1 means the insert threw.
                 return -1;
             }
+            finally
+            {
+                vDB.Close();
+            }
         }
 
         public static int DeleteToDB(int pId, string pWebId)
         {
+            var vDB = new DB(ConnString);
             try
             {
-                var vDB = new DB(ConnString);
                 vDB.Open();
 
                 // An ID of 0 deletes every job of that WebId; any other ID must also match the
                 // WebId. In-memory timers stop at the next poll.
                 var vSql = pId != 0 ? "DELETE FROM [Timer] WHERE [ID] = " + pId + " AND [WebId] = '" + SqlText(pWebId) + "'" : "DELETE FROM [Timer] WHERE [WebId] = '" + SqlText(pWebId) + "'";
                 var vI = vDB.Excute(vSql);
-
-                vDB.Close();
 
                 if (vI > 0) Log.Write("ClearDB==>>[" + vSql + "]==>>删除[" + vI + "]条记录");
                 return vI;
@@ -274,12 +280,17 @@ namespace Timing
                 Log.WriteErr(e);
                 return -1;
             }
+            finally
+            {
+                vDB.Close();
+            }
         }
 
         public static string GetXml(int pId, string pWebId)
         {
             lock (mLockDB)
             {
+                var vDB = new DB(ConnString);
                 try
                 {
                     var vRes = "<?xml version=\"1.0\" encoding=\"utf-8\"?><Root>";
@@ -287,7 +298,6 @@ namespace Timing
                     ClearDB();
 
                     var vIdLst = new List<int>();
-                    var vDB = new DB(ConnString);
                     vDB.Open();
                     var vDataReader = vDB.Read("SELECT " +
                         "[ID],[IsCycle],[CycleType],[Interval],[FirstRunTime],[URL],[HasReturn],[ReturnValue],[ResubmitInterval],[Status],[LastRunTime],[RunCounter],[WebId] " +
@@ -310,8 +320,8 @@ namespace Timing
                         vRes += "<CycleType>" + vDataReader.GetInt32(2) + "</CycleType>";
                         vRes += "<Interval>" + vDataReader.GetInt32(3) + "</Interval>";
                         vRes += "<FirstRunTime>" + vDataReader.GetDateTime(4) + "</FirstRunTime>";
-                        // URL and ReturnValue go through XmlEscape; the numeric, boolean and date
-                        // fields are written as they are.
+                        // URL, ReturnValue and WebId go through XmlEscape; the numeric, boolean and
+                        // date fields are written as they are.
                         vRes += "<URL>" + Function.XmlEscape(vDataReader.GetString(5)) + "</URL>";
                         vRes += "<HasReturn>" + (vDataReader.GetBoolean(6) ? "1" : "0") + "</HasReturn>";
                         vRes += "<ReturnValue>" + Function.XmlEscape(vDataReader.GetValue(7).ToString()) + "</ReturnValue>";
@@ -319,12 +329,11 @@ namespace Timing
                         vRes += "<Status>" + vDataReader.GetInt32(9) + "</Status>";
                         vRes += "<LastRunTime>" + (string.IsNullOrEmpty(vDataReader.GetValue(10).ToString()) ? "" : vDataReader.GetDateTime(10).ToString()) + "</LastRunTime>";
                         vRes += "<RunCounter>" + vDataReader.GetInt32(11) + "</RunCounter>";
-                        vRes += "<WebId>" + vDataReader.GetValue(12) + "</WebId>";
+                        vRes += "<WebId>" + Function.XmlEscape(vDataReader.GetValue(12).ToString()) + "</WebId>";
                         vRes += "</Timer>";
                     }
 
                     vDataReader.Close();
-                    vDB.Close();
 
                     vRes += "</Root>";
 
@@ -336,6 +345,10 @@ namespace Timing
                     // Errors come back as a Root holding one Err element rather than as an
                     // exception.
                     return "<?xml version=\"1.0\" encoding=\"utf-8\"?><Root><Err>" + Function.XmlEscape(e.Message) + "</Err></Root>";
+                }
+                finally
+                {
+                    vDB.Close();
                 }
             }
         }

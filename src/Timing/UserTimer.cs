@@ -116,11 +116,14 @@ namespace Timing
                 mDB.Open();
                 // Saves run time, status and counter after the timer is rescheduled.
                 mDB.Excute("UPDATE [Timer] SET [LastRunTime] = #" + LastRunTime + "#,Status = " + Status + ",RunCounter = " + RunCounter + " WHERE ID=" + ID);
-                mDB.Close();
             }
             catch (Exception ex)
             {
                 Log.WriteErr(ex);
+            }
+            finally
+            {
+                mDB.Close();
             }
         }
 

@@ -131,7 +131,7 @@ namespace System.Data.OleDb
 
         // Quoted strings and [names] are matched first so that nothing inside them is rewritten.
         private static readonly Regex mToken = new Regex(
-            @"'(?:[^']|'')*'|\[[^\]]*\]|#(?<date>[^#]*)#|\b(?<bool>True|False)\b|\bCOUNTER\s+PRIMARY\s+KEY\b|\bMEMO\b",
+            @"'(?:[^']|'')*'|\[[^\]]*\]|#(?<date>[^#]*)#|\b(?<bool>True|False)\b|\bCOUNTER\s+PRIMARY\s+KEY\b|\bMEMO\b|@@IDENTITY\b",
             RegexOptions.IgnoreCase);
 
         internal static string Translate(string sql)
@@ -146,6 +146,9 @@ namespace System.Data.OleDb
                     return "INTEGER PRIMARY KEY AUTOINCREMENT";
                 if (m.Value.Equals("MEMO", StringComparison.OrdinalIgnoreCase))
                     return "TEXT";
+                // Jet's @@IDENTITY: the last ID inserted on this connection.
+                if (m.Value.Equals("@@IDENTITY", StringComparison.OrdinalIgnoreCase))
+                    return "last_insert_rowid()";
                 return m.Value;
             });
         }

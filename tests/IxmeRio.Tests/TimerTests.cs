@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Xml;
 using Timing;
 using Xunit;
 
@@ -93,6 +94,12 @@ namespace IxmeRio.Tests
             Assert.Contains("<Result>2</Result>", ServiceFixture.Ask("Action", "DeleteTimer", "ID", "0", "WebId", "web-a"));
             Assert.Equal("<?xml version=\"1.0\" encoding=\"utf-8\"?><Root></Root>", View("0", "web-a"));
             ServiceFixture.Ask("Action", "DeleteTimer", "ID", "0", "WebId", "web-b");
+
+            string marked = Add("http://127.0.0.1:1/d", "a&<b>", At(3600));
+            XmlDocument document = new XmlDocument();
+            document.LoadXml(View(marked, "a&<b>"));
+            Assert.Equal("a&<b>", document.SelectSingleNode("/Root/Timer/WebId").InnerText);
+            ServiceFixture.Ask("Action", "DeleteTimer", "ID", "0", "WebId", "a&<b>");
         }
 
         [Fact]
