@@ -63,9 +63,9 @@ namespace Community
                 }
                 //设置sessionid
                 if (!String.IsNullOrEmpty(pSessionID)) {                    
-                    // pSessionID is sent as a raw request header named Set-Cookie and is not added
-                    // to the cookie container.
-                    mHttpWebResuest.Headers.Set("Set-Cookie", pSessionID);                    
+                    // pSessionID is sent as a raw Cookie request header and is not added to the
+                    // cookie container.
+                    mHttpWebResuest.Headers.Set("Cookie", pSessionID);                    
                 }
                 //组合参数                
                 Encoding encoding = System.Text.Encoding.GetEncoding(RequestEncoding);
@@ -133,7 +133,7 @@ namespace Community
                 //设置sessionid
                 if (!String.IsNullOrEmpty(pSessionID))
                 {
-                    mHttpWebResuest.Headers.Set("Set-Cookie", pSessionID);
+                    mHttpWebResuest.Headers.Set("Cookie", pSessionID);
                 }
                 //获取返回结果
                 using (Stream mResponseStream = mHttpWebResuest.GetResponse().GetResponseStream())

@@ -76,10 +76,12 @@ namespace Community
                     }
                     //启动服务                    
                     int mStartRsult = StartService(mSvHandIntPtr, 0, null);
+                    CloseServiceHandle(mSvHandIntPtr);
                     // The service is already registered at this point, so false here means it was
-                    // installed but did not start. Handles are left open on this path.
+                    // installed but did not start.
                     if (mStartRsult == 0)
                     {
+                        CloseServiceHandle(mScManagerIntPtr);
                         return false;
                     }
                     CloseServiceHandle(mScManagerIntPtr);
@@ -117,6 +119,7 @@ namespace Community
                     int iDelRet = DeleteService(shIntPtr);
                     // DeleteService only marks the service for removal; it disappears once every
                     // open handle is closed.
+                    CloseServiceHandle(shIntPtr);
                     if (iDelRet != 0)
                     {
                         CloseServiceHandle(intptrSCHANDLE); //关闭服务句柄 
@@ -125,6 +128,7 @@ namespace Community
                     CloseServiceHandle(intptrSCHANDLE);
                     return false;
                 }
+                CloseServiceHandle(intptrSCHANDLE);
                 return false;
             }
             return false;

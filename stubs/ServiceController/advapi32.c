@@ -1,6 +1,7 @@
 /* Stand-in for the advapi32 service calls WinService.Install/UnInstall make: there is no
    service control manager here, so the services live in a plain file (SERVICES_FILE, else
-   services.list), one a line: name<TAB>display name<TAB>state. */
+   services.list), one a line: name<TAB>display name<TAB>state. As with the service control
+   manager, DeleteService only marks a service; it leaves the list when its last handle closes. */
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
@@ -9,6 +10,7 @@
 #define MAX 256
 static char *names[MAX]; /* service handle h is names[h - 2]; 1 is the manager */
 static char lines[MAX][1024];
+static char *marked[MAX]; /* services marked for deletion */
 
 static const char *path(void)
 {
@@ -87,17 +89,40 @@ intptr_t OpenService(intptr_t scm, const char *name, int access)
     return handle(name);
 }
 
+static int ismarked(const char *name)
+{
+    for (int i = 0; i < MAX; i++)
+        if (marked[i] && strcmp(marked[i], name) == 0) return i;
+    return -1;
+}
+
 int DeleteService(intptr_t h)
 {
     const char *name = nameof(h);
     int n = load(), i = name ? find(n, name) : -1;
-    if (i < 0) return 0;
-    memmove(lines[i], lines[i + 1], (size_t)(n - i - 1) * 1024);
-    save(n - 1);
+    if (i < 0 || ismarked(name) >= 0) return 0;
+    for (i = 0; i < MAX && marked[i]; i++) ;
+    if (i == MAX) return 0;
+    marked[i] = strdup(name);
     return 1;
 }
 
 void CloseServiceHandle(intptr_t h)
 {
-    if (nameof(h)) { free(names[h - 2]); names[h - 2] = NULL; }
+    char *name = (char *)nameof(h);
+    int m, n, i;
+    if (!name) return;
+    names[h - 2] = NULL;
+    for (i = 0; i < MAX; i++)
+        if (names[i] && strcmp(names[i], name) == 0) { free(name); return; }
+    if ((m = ismarked(name)) >= 0) {
+        n = load();
+        if ((i = find(n, name)) >= 0) {
+            memmove(lines[i], lines[i + 1], (size_t)(n - i - 1) * 1024);
+            save(n - 1);
+        }
+        free(marked[m]);
+        marked[m] = NULL;
+    }
+    free(name);
 }

@@ -70,8 +70,11 @@ namespace IxmeRio.Tests
                 string result = "";
                 Assert.True(new HttpService().GetData(server.Url + "?q=1", "", "", ref result));
                 Assert.Equal("答复", result);
-                Assert.True(new HttpService().PostData("a=中", server.Url, "", "", ref result));
-                Assert.Equal(new[] { "/?q=1", "a=中" }, server.Received());
+                Assert.True(new HttpService().PostData("a=中", server.Url, "SessionId=s1", "", ref result));
+                Assert.Equal("SessionId=s1", server.Cookie);
+                Assert.True(new HttpService().GetData(server.Url, "SessionId=s2", "", ref result));
+                Assert.Equal("SessionId=s2", server.Cookie);
+                Assert.Equal(new[] { "/?q=1", "a=中", "/" }, server.Received());
                 Assert.False(new HttpService().GetData("http://127.0.0.1:1/", "", "", ref result));
                 Assert.False(new HttpService().PostData("a=1", "http://127.0.0.1:1/", "", "", ref result));
             }

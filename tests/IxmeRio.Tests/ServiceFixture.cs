@@ -109,6 +109,7 @@ namespace IxmeRio.Tests
         public readonly ManualResetEvent Hold = new ManualResetEvent(true);
         public string Url;
         public string Answer = "ok";
+        public string Cookie;
 
         public CallBack()
         {
@@ -126,6 +127,7 @@ namespace IxmeRio.Tests
                 {
                     HttpListenerContext context = mListener.GetContext();
                     string body = new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd();
+                    Cookie = context.Request.Headers["Cookie"];
                     lock (Bodies) Bodies.Add(Uri.UnescapeDataString(body.Length > 0 ? body : context.Request.Url.PathAndQuery));
                     Hold.WaitOne();
                     byte[] answer = Encoding.UTF8.GetBytes(Answer);
