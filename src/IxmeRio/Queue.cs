@@ -160,14 +160,23 @@ namespace IxmeRio
                 // mLock is held for the whole conversion, which can take minutes. Push, View and
                 // Remove take mLockQueu instead and are not blocked.
                 Monitor.Enter(lockName = Queue.mLock, ref isLocked);
-                if (mQueue.Count == 0)
-                    return;
-                pTask = mQueue[0];
-                this.ConverFile(pTask);
-                this.ClearTempFile(pTask);
-                // Pop removes by name only if the head still matches. If Remove already dropped
-                // the task, a different head is left untouched.
-                this.Pop(pTask.Name);
+                lock (Queue.mLockQueu)
+                {
+                    if (mQueue.Count == 0)
+                        return;
+                    pTask = mQueue[0];
+                }
+                try
+                {
+                    this.ConverFile(pTask);
+                }
+                finally
+                {
+                    this.ClearTempFile(pTask);
+                    // Pop removes by name only if the head still matches. If Remove already dropped
+                    // the task, a different head is left untouched.
+                    this.Pop(pTask.Name);
+                }
             }
             finally
             {
@@ -331,7 +340,7 @@ namespace IxmeRio
 
         /// <summary>
         /// The timer is disabled while Do runs, so ticks never overlap. If Do throws, the catch
-        /// logs it and the timer stays disabled, which stops all further processing.
+        /// logs it, and the timer is enabled again either way.
         /// </summary>
         private void TimerElapsed(object sender, ElapsedEventArgs e)
         {
@@ -339,11 +348,14 @@ namespace IxmeRio
             {
                 mTimer.Enabled = false;
                 this.Do();
-                mTimer.Enabled = true;
             }
             catch (System.Exception exception)
             {
                 Log.WriteErr(exception);
+            }
+            finally
+            {
+                mTimer.Enabled = true;
             }
         }
 
