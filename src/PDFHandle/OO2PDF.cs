@@ -82,14 +82,12 @@ namespace PDFHandle
                 unoidl.com.sun.star.uno.XComponentContext context = Bootstrap.bootstrap();
                 XMultiServiceFactory service = (XMultiServiceFactory)context.getServiceManager();
                 XComponentLoader component = (XComponentLoader)service.createInstance("com.sun.star.frame.Desktop");
-                // Loaded into a new frame ("_blank"). The Hidden property built above is not
-                // passed to this call.
-                XComponent doc = component.loadComponentFromURL(path1, "_blank", 0, new unoidl.com.sun.star.beans.PropertyValue[] { });
-                // doc is never reassigned inside this loop. If the load returns null, the thread
-                // waits until the caller's timeout aborts it.
-                while (doc == null)
+                // Loaded hidden into a new frame ("_blank").
+                XComponent doc = component.loadComponentFromURL(path1, "_blank", 0, property);
+                // The office gives null for a file it cannot load.
+                if (doc == null)
                 {
-                    Thread.Sleep(1000);
+                    throw new IOException("无法加载文件[" + para.InPut + "]");
                 }
                 saveDocument(doc, path2);
                 doc.dispose();
@@ -108,8 +106,9 @@ namespace PDFHandle
             unoidl.com.sun.star.beans.PropertyValue[] saveProps = new unoidl.com.sun.star.beans.PropertyValue[1];
             saveProps[0] = new unoidl.com.sun.star.beans.PropertyValue();
             saveProps[0].Name = "FilterName";
-            // The writer_pdf_Export filter is used for every input type.
-            saveProps[0].Value = new uno.Any("writer_pdf_Export");
+            // The PDF export filter has to belong to the module of the loaded document.
+            XServiceInfo info = (XServiceInfo)pXComponent;
+            saveProps[0].Value = new uno.Any(info.supportsService("com.sun.star.sheet.SpreadsheetDocument") ? "calc_pdf_Export" : info.supportsService("com.sun.star.presentation.PresentationDocument") ? "impress_pdf_Export" : "writer_pdf_Export");
             XStorable xStorable = (XStorable)pXComponent;
             // storeToURL writes a copy to pURL and leaves the loaded document's own location
             // unchanged.

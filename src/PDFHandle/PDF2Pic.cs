@@ -58,15 +58,18 @@ namespace PDFHandle
                 proc.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 proc.Start();
                 // Waits at most pTimeout milliseconds, then kills Ghostscript if it is still
-                // running. The process exit code is not checked.
+                // running. A nonzero exit code is a failed conversion.
                 proc.WaitForExit(pTimeout);
                 if (!proc.HasExited)
                 {
                     Log.Write("PDF2Pic.Export==>>转换超时");
                     proc.Kill();
+                    proc.Close();
                     return false;
                 }
+                int code = proc.ExitCode;
                 proc.Close();
+                if (code != 0) return false;
             }
             catch (Exception ex)
             {

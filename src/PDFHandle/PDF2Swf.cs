@@ -48,9 +48,12 @@ namespace PDFHandle
                 {
                     Log.Write("PDF2Swf.Export==>>转换超时");
                     proc.Kill();
+                    proc.Close();
                     return false;
                 }
+                int code = proc.ExitCode;
                 proc.Close();
+                if (code != 0) return false;
             }
             catch (Exception ex)
             {
@@ -83,10 +86,11 @@ namespace PDFHandle
 
         private static int CompareFileName(string x, string y)
         {
-            // Every SWF name must start with an integer followed by a dot. Example: "10.swf" sorts
-            // after "9.swf". A name like index.swf alongside others makes int.Parse throw.
-            int a = int.Parse(x.Substring(0, x.IndexOf(".")));
-            int b = int.Parse(y.Substring(0, y.IndexOf(".")));
+            // Page names start with an integer followed by a dot. Example: "10.swf" sorts after
+            // "9.swf". A name like index.swf counts as 0 and sorts before the pages.
+            int a, b;
+            int.TryParse(x.Substring(0, x.IndexOf(".")), out a);
+            int.TryParse(y.Substring(0, y.IndexOf(".")), out b);
             return (a == b ? 0 : (a > b ? 1 : -1));
         }
     }

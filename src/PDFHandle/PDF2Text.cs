@@ -61,10 +61,12 @@ namespace PDFHandle
                 //如果打开PDF文档
                 if (!mPdfDoc.Open(pInPut))
                 {
+                    Marshal.ReleaseComObject(mPdfDoc);
                     //抛出异常
                     throw new FileNotFoundException();
                 }
                 int num = mPdfDoc.GetNumPages();
+                mPdfDoc.Close();
                 Marshal.ReleaseComObject(mPdfDoc);
                 return num;
             }
@@ -90,6 +92,7 @@ namespace PDFHandle
                 //如果打开PDF文档
                 if (!mPdfDoc.Open(pInPut))
                 {
+                    Marshal.ReleaseComObject(mPdfDoc);
                     //抛出异常
                     throw new FileNotFoundException();
                 }
@@ -136,11 +139,13 @@ namespace PDFHandle
                         pText += mPdfTextSelect.GetText(n);
                         ++n;
                     }
+                    // Each page's objects are released before the next page is acquired.
+                    Marshal.ReleaseComObject(mPdfTextSelect);
+                    Marshal.ReleaseComObject(mPdfPoint);
+                    Marshal.ReleaseComObject(mPdfPage);
+                    Marshal.ReleaseComObject(mCAcroHiliteList);
                 }
-                // Only the last acquired page and highlight list get released here.
                 mPdfDoc.Close();
-                Marshal.ReleaseComObject(mPdfPage);
-                Marshal.ReleaseComObject(mCAcroHiliteList);
                 Marshal.ReleaseComObject(mPdfDoc);
                 return pText;
             }

@@ -49,6 +49,11 @@ namespace unoidl.com.sun.star.lang
     {
         void dispose();
     }
+
+    public interface XServiceInfo
+    {
+        bool supportsService(string ServiceName);
+    }
 }
 
 namespace unoidl.com.sun.star.frame
@@ -113,16 +118,32 @@ namespace uno.util
     }
 
     /// <summary>
-    /// A loaded document: only its file. storeToURL runs one soffice conversion into a fresh
-    /// temporary folder and moves the result to the target.
+    /// A loaded document: only its file, and the document service the office opens it as (from its
+    /// extension). storeToURL refuses a filter of another module, as the office does, then runs one
+    /// soffice conversion into a fresh temporary folder and moves the result to the target.
     /// </summary>
-    internal class Document : XComponent, XStorable
+    internal class Document : XComponent, XStorable, XServiceInfo
     {
         private readonly string mPath;
+        private readonly string mService;
 
         public Document(string path)
         {
             mPath = path;
+            switch (Path.GetExtension(path).ToLowerInvariant())
+            {
+                case ".xls": case ".xlsx": case ".csv": case ".ods":
+                    mService = "com.sun.star.sheet.SpreadsheetDocument"; break;
+                case ".ppt": case ".pptx": case ".pps": case ".ppsx": case ".odp":
+                    mService = "com.sun.star.presentation.PresentationDocument"; break;
+                default:
+                    mService = "com.sun.star.text.TextDocument"; break;
+            }
+        }
+
+        public bool supportsService(string ServiceName)
+        {
+            return ServiceName == mService;
         }
 
         public void storeToURL(string aURL, PropertyValue[] aArgs)
@@ -130,6 +151,9 @@ namespace uno.util
             string filter = "";
             foreach (PropertyValue p in aArgs)
                 if (p.Name == "FilterName") filter = (string)p.Value.Value;
+            string module = filter.Substring(0, Math.Max(filter.IndexOf('_'), 0));
+            if (mService != (module == "calc" ? "com.sun.star.sheet.SpreadsheetDocument" : module == "impress" ? "com.sun.star.presentation.PresentationDocument" : module == "writer" ? "com.sun.star.text.TextDocument" : null))
+                throw new IOException("filter " + filter + " does not apply to a " + mService);
             string target = ServiceManager.LocalPath(aURL);
             string dir = Path.Combine(Path.GetTempPath(), "uno-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
