@@ -145,7 +145,14 @@ namespace WebAutoBack
                 }
                 for (int i = 0; i < lTasks.Count; i++)
                 {
-                    Do(lTasks[i]);
+                    try
+                    {
+                        Do(lTasks[i]);
+                    }
+                    catch (System.Exception exp)
+                    {
+                        Log.WriteErr(exp);
+                    }
                 }
             }
             mTimer.Enabled = true;
@@ -194,28 +201,35 @@ namespace WebAutoBack
             else
                 Community.Log.Write("成功停止服务[" + site.DataServerName + "]");
 
-            #region 清理标记文件
-            switch (site.BackMode)
+            try
             {
-                case 0://年
-                    if (System.DateTime.Now.Month == 1 && System.DateTime.Now.Day == 1)
+                #region 清理标记文件
+                switch (site.BackMode)
+                {
+                    case 0://年
+                        if (System.DateTime.Now.Month == 1 && System.DateTime.Now.Day == 1)
+                            System.IO.File.Delete(ltStrApp + "\\" + site.SignFile);
+                        break;
+                    case 1://月
+                        if (System.DateTime.Now.Day == 1)
+                            System.IO.File.Delete(ltStrApp + "\\" + site.SignFile);
+                        break;
+                    case 2://周
+                        if (System.DateTime.Now.DayOfWeek == DayOfWeek.Monday)
+                            System.IO.File.Delete(ltStrApp + "\\" + site.SignFile);
+                        break;
+                    case 3://天
                         System.IO.File.Delete(ltStrApp + "\\" + site.SignFile);
-                    break;
-                case 1://月
-                    if (System.DateTime.Now.Day == 1)
-                        System.IO.File.Delete(ltStrApp + "\\" + site.SignFile);
-                    break;
-                case 2://周
-                    if (System.DateTime.Now.DayOfWeek == DayOfWeek.Monday)
-                        System.IO.File.Delete(ltStrApp + "\\" + site.SignFile);
-                    break;
-                case 3://天
-                    System.IO.File.Delete(ltStrApp + "\\" + site.SignFile);
-                    break;
+                        break;
+                }
+                //开始执行备份
+                new CheckFile(ltStrApp, ltOutPutpath, ltIgnoreFolder, ltIgnoreFile, ltIgnoreSuffix, ltIgnoreFileName, ltDataPath, site.SignFile, site.ZipKey);
+                #endregion
             }
-            //开始执行备份
-            new CheckFile(ltStrApp, ltOutPutpath, ltIgnoreFolder, ltIgnoreFile, ltIgnoreSuffix, ltIgnoreFileName, ltDataPath, site.SignFile, site.ZipKey);
-            #endregion
+            catch (System.Exception exp)
+            {
+                Community.Log.WriteErr(exp);
+            }
 
             if (!WinService.Start(site.DataServerName))
                 Community.Log.Write("无法启动服务[" + site.DataServerName + "]");

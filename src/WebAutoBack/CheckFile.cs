@@ -86,7 +86,9 @@ namespace WebAutoBack
             else
             {
                 this.MakeSign();
-                this.GetDiffFile(new List<string>(), this.mFileList, new Dictionary<string, string>());
+                //提取失败时删除签名，下次提取全部文件
+                if (!this.GetDiffFile(new List<string>(), this.mFileList, new Dictionary<string, string>()))
+                    System.IO.File.Delete(this.mRoot + "\\" + this.mSignFile);
             }
         }
 
@@ -152,6 +154,8 @@ namespace WebAutoBack
             catch (System.Exception exp)
             {
                 Community.Log.WriteErr(exp);
+                //不留下未加密的部分签名
+                System.IO.File.Delete(this.mRoot + "\\" + this.mSignFile);
             }
         }
 
@@ -198,11 +202,16 @@ namespace WebAutoBack
             catch (System.Exception exp)
             {
                 Community.Log.WriteErr(exp);
+                //签名无法读取时提取全部文件
+                ltModify.Clear();
+                ltAdded = this.mFileList;
+                ltDic.Clear();
             }
 
-            this.GetDiffFile(ltModify, ltAdded, ltDic);
-
-            this.MakeSign();
+            if (this.GetDiffFile(ltModify, ltAdded, ltDic))
+                this.MakeSign();
+            else
+                System.IO.File.Delete(this.mRoot + "\\" + this.mSignFile);
         }
 
 		/// <summary>
@@ -211,7 +220,8 @@ namespace WebAutoBack
 		/// <param name="pModify">修改文件</param>
 		/// <param name="pAdded">新加文件</param>
 		/// <param name="pDic">删除文件</param>
-        private void GetDiffFile(List<string> pModify, List<string> pAdded, Dictionary<string, string> pDic)
+		/// <returns>差异文件全部提取时为true</returns>
+        private bool GetDiffFile(List<string> pModify, List<string> pAdded, Dictionary<string, string> pDic)
         {
             try
             {
@@ -276,10 +286,12 @@ namespace WebAutoBack
                 }
                 else
                     Community.Log.Write("压缩备份文件失败");
+                return true;
             }
             catch (System.Exception exp)
             {
                 Community.Log.WriteErr(exp);
+                return false;
             }
         }
 

@@ -27,10 +27,10 @@ namespace IxmeRio.Tests
             return root;
         }
 
-        private static string Update(string pRoot, int pHour, int pMinute, string pServer = "Web")
+        private static string Update(string pRoot, int pHour, int pMinute, string pServer = "Web", string pSignFile = "sign.dat")
         {
             return ServiceFixture.Ask("Action", "UpdateWebBackUp", "WebName", "Site", "WebPath", Path.Combine(pRoot, "site"), "WebServerName", pServer, "DataPath", Path.Combine(pRoot, "data"),
-                "DataServerName", "Data", "BackUpFolder", Path.Combine(pRoot, "bk"), "BackMode", "3", "Hour", pHour.ToString(), "Minute", pMinute.ToString(), "SignFile", "sign.dat", "ZipKey", "secret");
+                "DataServerName", "Data", "BackUpFolder", Path.Combine(pRoot, "bk"), "BackMode", "3", "Hour", pHour.ToString(), "Minute", pMinute.ToString(), "SignFile", pSignFile, "ZipKey", "secret");
         }
 
         private static string View(string pRoot)
@@ -102,6 +102,20 @@ namespace IxmeRio.Tests
         }
 
         [Fact]
+        public void ServicesStartAgainWhenTheBackUpFails()
+        {
+            string root = MakeSite("unsigned");
+            File.WriteAllText(ServiceFixture.Root + "services.list", "Web\tWeb\tRunning\nData\tData\tRunning\n");
+            View(root);
+            int from = ServiceFixture.Log().Length;
+            DateTime at = DateTime.Now.AddSeconds(8);
+            // Without a sign file name the daily clean-up deletes the site folder's own path, which throws.
+            Update(root, at.Hour, at.Minute, "Web", "");
+            ServiceFixture.WaitFor(() => ServiceFixture.Log().Substring(from).Contains("站点[Site]备份完毕"), 80);
+            Assert.Equal("Web\tWeb\tRunning\nData\tData\tRunning\n", File.ReadAllText(ServiceFixture.Root + "services.list"));
+        }
+
+        [Fact]
         public void SecondBackUpTakesOnlyTheChanges()
         {
             string root = MakeSite("second");
@@ -118,6 +132,17 @@ namespace IxmeRio.Tests
             Assert.Contains("删除===============================\n/sub/b.txt\n", log);
             using (ZipFile archive = new ZipFile(zip) { Password = "secret" })
                 Assert.Contains("del /f/s/q \"%CD%/sub/b.txt\"", new StreamReader(archive.GetInputStream(archive.GetEntry("www/ab_deletefile.bat"))).ReadToEnd());
+        }
+
+        [Fact]
+        public void UnreadableSignTakesEveryFile()
+        {
+            string root = MakeSite("unreadable");
+            BackUpNow(root);
+            File.WriteAllText(Path.Combine(root, "site/sign.dat"), "GUID{left plain}");
+            string log;
+            Assert.Equal(new[] { "data/db.mdf", "www/BackUpIndex.txt", "www/a.txt", "www/ab_this.log", "www/sub/b.txt" }, Entries(BackUpNow(root), out log));
+            Assert.StartsWith("GUID{", Encoding.UTF8.GetString(Des.DESDecrypt(File.ReadAllBytes(Path.Combine(root, "site/sign.dat")), "KEY_HERE")));
         }
 
         [Fact]
