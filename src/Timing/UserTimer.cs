@@ -59,6 +59,12 @@ namespace Timing
         private Timer mTimer;
         public Timer MyTimer { get { return mTimer; } set { mTimer = value; } }
 
+        /// <summary>
+        /// When the armed wait ends. A Timer waits at most int.MaxValue milliseconds (about 24 days),
+        /// so a longer wait, such as a monthly cycle, is served in parts.
+        /// </summary>
+        private DateTime mDueTime;
+
         public UserTimer(string pConnString)
         {
             mDB = new DB(pConnString);
@@ -70,6 +76,12 @@ namespace Timing
             {
                 // Stopped while the HTTP call runs, so a slow call cannot overlap the next tick.
                 MyTimer.Enabled = false;
+                if (DateTime.Now < mDueTime)
+                {
+                    MyTimer.Interval = Math.Min(mDueTime.Subtract(DateTime.Now).TotalMilliseconds, int.MaxValue);
+                    MyTimer.Enabled = true;
+                    return;
+                }
                 Log.Write("TimerElapsed==>>开始执行任务[" + ID + "]");
 
                 RunCounter++;
@@ -100,7 +112,9 @@ namespace Timing
                     {
                         // Status is already 1 here, so the next interval counts from the
                         // LastRunTime just set.
-                        MyTimer.Interval = GetNextInterval();
+                        var vNext = GetNextInterval();
+                        mDueTime = DateTime.Now.AddMilliseconds(vNext);
+                        MyTimer.Interval = Math.Min(vNext, int.MaxValue);
                         MyTimer.Enabled = true;
 
                         Log.Write("TimerElapsed==>>任务[" + ID + "]下次执行在[" + MyTimer.Interval + "]毫秒后");
@@ -135,7 +149,8 @@ namespace Timing
                 // Zero means the job is due now; a Timer interval must be positive, so 100 ms
                 // makes it fire almost at once.
                 var vI = GetNextInterval();
-                MyTimer.Interval = vI > 0 ? vI : 100;
+                mDueTime = DateTime.Now.AddMilliseconds(vI);
+                MyTimer.Interval = vI > 0 ? Math.Min(vI, int.MaxValue) : 100;
                 // One-off timers fire once. Cyclic ones repeat, and the handler also re-enables
                 // them itself.
                 MyTimer.AutoReset = IsCycle;

@@ -132,9 +132,13 @@ namespace IxmeRio.Tests
             DateTime anchor = DateTime.Now.AddMinutes(-7);
             UserTimer timer = new UserTimer(null) { IsCycle = true, CycleType = pCycleType, Interval = pInterval, FirstRunTime = anchor };
             timer.TimerInIt();
+            bool armed = timer.MyTimer.Enabled;
             timer.MyTimer.Close();
             DateTime[] next = { DateTime.Now.AddMinutes(1), DateTime.Now.AddMinutes(1), anchor.AddMinutes(15), anchor.AddHours(1), anchor.AddDays(1), anchor.AddDays(7), anchor.AddMonths(1) };
-            Assert.InRange(timer.MyTimer.Interval, next[pCycleType].Subtract(DateTime.Now).TotalMilliseconds - 2000, next[pCycleType].Subtract(DateTime.Now).TotalMilliseconds + 2000);
+            // A wait past int.MaxValue milliseconds (the monthly one) is armed in parts.
+            double wait = Math.Min(next[pCycleType].Subtract(DateTime.Now).TotalMilliseconds, int.MaxValue);
+            Assert.True(armed);
+            Assert.InRange(timer.MyTimer.Interval, wait - 2000, wait + 2000);
         }
 
         [Fact]
