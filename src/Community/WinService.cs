@@ -11,7 +11,7 @@ namespace Community
         /// </summary>
 
         [DllImport("advapi32.dll")]
-        public static extern IntPtr OpenSCManager(string lpMachineName, string lpSCDB, int scParameter);
+        public static extern IntPtr OpenSCManager(string lpMachineName, string lpSCDB, int dwDesiredAccess);
 
         [DllImport("advapi32.dll")]
         public static extern IntPtr CreateService(IntPtr SC_HANDLE, string lpSvcName, string lpDisplayName, int dwDesiredAccess, int dwServiceType, int dwStartType, int dwErrorControl, string lpPathName, string lpLoadOrderGroup, int lpdwTagId, string lpDependencies, string lpServiceStartName, string lpPassword);
@@ -23,7 +23,7 @@ namespace Community
         public static extern int StartService(IntPtr SVHANDLE, int dwNumServiceArgs, string lpServiceArgVectors);
 
         [DllImport("advapi32.dll", SetLastError = true)]
-        public static extern IntPtr OpenService(IntPtr SCHANDLE, string lpSvcName, int dwNumServiceArgs);
+        public static extern IntPtr OpenService(IntPtr SCHANDLE, string lpSvcName, int dwDesiredAccess);
 
         [DllImport("advapi32.dll")]
         public static extern int DeleteService(IntPtr SVHANDLE);
