@@ -4,7 +4,6 @@ namespace IxmeRio
     using System;
     using System.Collections.Generic;
     using System.IO;
-    using System.Threading;
     using System.Timers;
 
     /// <summary>
@@ -45,11 +44,8 @@ namespace IxmeRio
 
         private void QueueInIt()
         {
-            bool isLocked = false;
-            string lockName = null;
-            try
+            lock (Queue.mLockQueu)
             {
-                Monitor.Enter(lockName = Queue.mLockQueu, ref isLocked);
                 try
                 {
                     if (File.Exists(mQueueFile))
@@ -72,11 +68,6 @@ namespace IxmeRio
                 {
                     Log.WriteErr(e);
                 }
-            }
-            finally
-            {
-                if (isLocked)
-                    Monitor.Exit(lockName);
             }
         }
 
@@ -101,11 +92,8 @@ namespace IxmeRio
             List<string> list;
             int i;
             string path;
-            bool isLocked = false;
-            string lockName = null;
-            try
+            lock (Queue.mLockDeleteFile)
             {
-                Monitor.Enter(lockName = Queue.mLockDeleteFile, ref isLocked);
                 try
                 {
                     list = new List<string>();
@@ -139,11 +127,6 @@ namespace IxmeRio
                     Log.WriteErr(e);
                 }
             }
-            finally
-            {
-                if (isLocked)
-                    Monitor.Exit(lockName);
-            }
         }
 
         /// <summary>
@@ -153,13 +136,10 @@ namespace IxmeRio
         private void Do()
         {
             Task pTask;
-            bool isLocked = false;
-            string lockName = null;
-            try
+            lock (Queue.mLock)
             {
                 // mLock is held for the whole conversion, which can take minutes. Push, View and
                 // Remove take mLockQueu instead and are not blocked.
-                Monitor.Enter(lockName = Queue.mLock, ref isLocked);
                 lock (Queue.mLockQueu)
                 {
                     if (mQueue.Count == 0)
@@ -177,11 +157,6 @@ namespace IxmeRio
                     // the task, a different head is left untouched.
                     this.Pop(pTask.Name);
                 }
-            }
-            finally
-            {
-                if (isLocked)
-                    Monitor.Exit(lockName);
             }
         }
 
@@ -399,11 +374,8 @@ namespace IxmeRio
 
         private void Pop(string pFileName)
         {
-            bool isLocked = false;
-            string lockName = null;
-            try
+            lock (Queue.mLockQueu)
             {
-                Monitor.Enter(lockName = Queue.mLockQueu, ref isLocked);
                 // Names compare case-insensitively here, matching View and Remove.
                 if ((mQueue.Count > 0) && (mQueue[0].Name.ToLower() == pFileName.ToLower()))
                     mQueue.RemoveAt(0);
@@ -416,11 +388,6 @@ namespace IxmeRio
                     Log.WriteErr(e);
                 }
             }
-            finally
-            {
-                if (isLocked)
-                    Monitor.Exit(lockName);
-            }
         }
 
         /// <summary>
@@ -430,11 +397,8 @@ namespace IxmeRio
         public void Push(Task pInPut)
         {
 
-            bool isLocked = false;
-            string lockName = null;
-            try
+            lock (Queue.mLockQueu)
             {
-                Monitor.Enter(lockName = Queue.mLockQueu, ref isLocked);
                 try
                 {
                     mQueue.Add(pInPut);
@@ -444,11 +408,6 @@ namespace IxmeRio
                 {
                     Log.WriteErr(e);
                 }
-            }
-            finally
-            {
-                if (isLocked)
-                    Monitor.Exit(lockName);
             }
         }
 
@@ -460,11 +419,8 @@ namespace IxmeRio
         public string View()
         {
             string str = "<?xml version=\"1.0\" encoding=\"utf-8\"?><Root>";
-            bool isLocked = false;
-            string lockName = null;
-            try
+            lock (Queue.mLockQueu)
             {
-                Monitor.Enter(lockName = Queue.mLockQueu, ref isLocked);
                 int i = 0;
                 while (i < mQueue.Count)
                 {
@@ -483,15 +439,10 @@ namespace IxmeRio
                     str = str + "<CallBackUrl>" + Function.XmlEscape(mQueue[i].CallBackUrl) + "</CallBackUrl>";
                     str = str + "<CreateTime>" + mQueue[i].CreateTime.ToString("yyyy-MM-dd HH:mm:ss") + "</CreateTime>";
                     // default(DateTime) means the task has not started, and it is shown as empty.
-                    str = str + "<StartTime>" + ((mQueue[i].StartTime > new DateTime(1, 1, 1, 0, 0, 0)) ? mQueue[i].StartTime.ToString("yyyy-MM-dd HH:mm:ss") : "") + "</StartTime>";
+                    str = str + "<StartTime>" + ((mQueue[i].StartTime > DateTime.MinValue) ? mQueue[i].StartTime.ToString("yyyy-MM-dd HH:mm:ss") : "") + "</StartTime>";
                     str = str + "</File>";
                     i++;
                 }
-            }
-            finally
-            {
-                if (isLocked)
-                    Monitor.Exit(lockName);
             }
 
             str = str + "</Root>";
@@ -505,11 +456,8 @@ namespace IxmeRio
         public string View(string pFileName)
         {
             string str = "<?xml version=\"1.0\" encoding=\"utf-8\"?><Root>";
-            bool isLocked = false;
-            string lockName = null;
-            try
+            lock (Queue.mLockQueu)
             {
-                Monitor.Enter(lockName = Queue.mLockQueu, ref isLocked);
                 for (int i = 0; i < mQueue.Count; i++)
                 {
                     if (mQueue[i].Name.ToLower() == pFileName.ToLower())
@@ -523,15 +471,10 @@ namespace IxmeRio
                         str = str + "<Remark>" + Function.XmlEscape(mQueue[i].Remark) + "</Remark>";
                         str = str + "<CallBackUrl>" + Function.XmlEscape(mQueue[i].CallBackUrl) + "</CallBackUrl>";
                         str = str + "<CreateTime>" + mQueue[i].CreateTime.ToString("yyyy-MM-dd HH:mm:ss") + "</CreateTime>";
-                        str = str + "<StartTime>" + ((mQueue[i].StartTime > new DateTime(1, 1, 1, 0, 0, 0)) ? mQueue[i].StartTime.ToString("yyyy-MM-dd HH:mm:ss") : "") + "</StartTime>";
+                        str = str + "<StartTime>" + ((mQueue[i].StartTime > DateTime.MinValue) ? mQueue[i].StartTime.ToString("yyyy-MM-dd HH:mm:ss") : "") + "</StartTime>";
                         str = str + "</File>";
                     }
                 }
-            }
-            finally
-            {
-                if (isLocked)
-                    Monitor.Exit(lockName);
             }
            
             str = str + "</Root>";
@@ -540,15 +483,10 @@ namespace IxmeRio
 
         public void Remove(string pFileName)
         {
-            int removeNum;
             bool removeIsFist;
             int i;
-            bool isLocked = false;
-            string lockName = null;
-            try
+            lock (Queue.mLockQueu)
             {
-                Monitor.Enter(lockName = Queue.mLockQueu, ref isLocked);
-                removeNum = 0;
                 removeIsFist = false;
                 // Walks backwards so RemoveAt does not shift entries still to be checked.
                 // Duplicates with the same name are all removed.
@@ -556,7 +494,6 @@ namespace IxmeRio
                 {
                     if (mQueue[i].Name.ToLower() == pFileName.ToLower())
                     {
-                        removeNum++;
                         mQueue.RemoveAt(i);
                         if (i == 0)
                             removeIsFist = true;
@@ -577,11 +514,6 @@ namespace IxmeRio
                     //重启当前进程
                     Function.DoBat(mWorkRoot + @"Bat\ReStart.bat");
                 }
-            }
-            finally
-            {
-                if (isLocked)
-                    Monitor.Exit(lockName);
             }
         }
     }
