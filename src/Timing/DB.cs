@@ -8,11 +8,9 @@ namespace Timing
     /// </summary>
     public class DB
     {
-        // Fields
         private OleDbConnection mConn;
         private string mConnectionString;
 
-        // Methods
         public DB(string pConnectionString)
         {
             this.mConnectionString = pConnectionString;
@@ -27,8 +25,7 @@ namespace Timing
         public int Excute(string pSql)
         {
             OleDbCommand command = new OleDbCommand(pSql, this.mConn);
-            int num = command.ExecuteNonQuery();
-            return num;
+            return command.ExecuteNonQuery();
         }
 
         public void Open()
@@ -43,8 +40,7 @@ namespace Timing
             OleDbCommand command = new OleDbCommand(pSql, this.mConn);
             // The reader keeps the connection busy until the caller disposes it, so the caller
             // must close it before the next command on this connection.
-            OleDbDataReader reader = command.ExecuteReader();
-            return reader;
+            return command.ExecuteReader();
         }
 
         public object Scalar(string pSql)
@@ -53,7 +49,6 @@ namespace Timing
             return command.ExecuteScalar();
         }
 
-        // Properties
         public OleDbConnection Conn
         {
             get

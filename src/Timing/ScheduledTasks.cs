@@ -297,7 +297,6 @@ namespace Timing
 
                     ClearDB();
 
-                    var vIdLst = new List<int>();
                     vDB.Open();
                     var vDataReader = vDB.Read("SELECT " +
                         "[ID],[IsCycle],[CycleType],[Interval],[FirstRunTime],[URL],[HasReturn],[ReturnValue],[ResubmitInterval],[Status],[LastRunTime],[RunCounter],[WebId] " +
