@@ -284,8 +284,7 @@ namespace WebAutoBack
         //获取key
         private static string GetKey(string pWebPath)
         {
-            string ltKey = Md5.GetKey(pWebPath.ToLower(), Encoding.Default);
-            return ltKey;
+            return Md5.GetKey(pWebPath.ToLower(), Encoding.Default);
         }
     }
 }

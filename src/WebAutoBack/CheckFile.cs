@@ -140,9 +140,8 @@ namespace WebAutoBack
                 Community.FileLog ltFile = new Community.FileLog(this.mRoot, this.mSignFile, 10 * 1024 * 1024);
                 ltFile.WriteLine("GUID{" + Guid.NewGuid().ToString() + "}");
                 ltFile.WriteLineLog("开始校验[" + this.mRoot + "]");
-                foreach (string ltItem in this.mFileList)
+                foreach (string ltFile_Path in this.mFileList)
                 {
-                    string ltFile_Path = ltItem;
                     //判断文件是否存在，可能会误删
                     if (!System.IO.File.Exists(ltFile_Path)) continue;
                     int ltCutLength = ltFile_Path.ToLower().Replace(mRoot.ToLower(), "").Length;
@@ -177,9 +176,8 @@ namespace WebAutoBack
                     string[] ltItems = ltRows[i].Split(new string[] { " || " }, StringSplitOptions.RemoveEmptyEntries);
                     ltDic.Add(ltItems[0], ltItems[1]);
                 }
-                foreach (string ltItem in this.mFileList)
+                foreach (string ltFile_Path in this.mFileList)
                 {
-                    string ltFile_Path = ltItem;
                     //判断文件是否存在，可能会误删
                     if (!System.IO.File.Exists(ltFile_Path)) continue;
                     string ltMd5 = Md5.GetKey(ltFile_Path);
@@ -233,9 +231,8 @@ namespace WebAutoBack
                 ltBu.AppendLine();
                 ltBu.AppendLine("提取差异文件:");
                 ltBu.AppendLine("===============================修改===============================");
-                foreach (string item in pModify)
+                foreach (string ltItem in pModify)
                 {
-                    string ltItem = item;
                     int ltCutLength = ltItem.ToLower().Replace(mRoot.ToLower(), "").Length;
                     string ltShortFile_Path = ltItem.Substring(ltItem.Length - ltCutLength, ltCutLength);
                     int ltIndex = ltShortFile_Path.LastIndexOf(Path.DirectorySeparatorChar);
@@ -247,9 +244,8 @@ namespace WebAutoBack
                 }
                 if (pModify.Count == 0) ltBu.AppendLine("无");
                 ltBu.AppendLine("===============================新增===============================");
-                foreach (string item in pAdded)
+                foreach (string ltItem in pAdded)
                 {
-                    string ltItem = item;
                     int ltCutLength = ltItem.ToLower().Replace(mRoot.ToLower(), "").Length;
                     string ltShortFile_Path = ltItem.Substring(ltItem.Length - ltCutLength, ltCutLength);
                     int ltIndex = ltShortFile_Path.LastIndexOf(Path.DirectorySeparatorChar);
@@ -262,9 +258,8 @@ namespace WebAutoBack
                 if (pAdded.Count == 0) ltBu.AppendLine("无");
                 ltBu.AppendLine("===============================删除===============================");
                 string ltBatStr = "";
-                foreach (var item in pDic.Keys)
+                foreach (string ltShortFile_Path in pDic.Keys)
                 {
-                    string ltShortFile_Path = item;
                     if (ltBatStr == "") ltBatStr = "cd /d %~dp0";
                     ltBatStr = ltBatStr + "\r\ndel /f/s/q \"%CD%" + ltShortFile_Path + "\" 2>nul>nul";
                     ltBu.AppendLine(ltShortFile_Path);
