@@ -106,8 +106,8 @@ namespace Community
             //如果服务正在运行,则先停止.
             if (IsStart(pServiceName)) Stop(pServiceName);
 
-            int sc_Manager_All_Access = 0x40000000;
-            IntPtr intptrSCHANDLE = OpenSCManager(null, null, sc_Manager_All_Access);
+            int GENERIC_WRITE = 0x40000000;
+            IntPtr intptrSCHANDLE = OpenSCManager(null, null, GENERIC_WRITE);
             if (intptrSCHANDLE.ToInt32() != 0)
             {
                 // 65536 is the value of the DELETE access right.
